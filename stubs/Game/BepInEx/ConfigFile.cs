@@ -78,10 +78,11 @@ namespace BepInEx.Configuration
             foreach (ConfigEntryBase old in entries)
                 if (old.Section == section && old.Key == key) return (ConfigEntry<T>)old;
             var entry = new ConfigEntry<T>(section, key, defaultValue, description);
-            if (fileValues.TryGetValue(section + "\n" + key, out string text))
-                entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+            bool inFile = fileValues.TryGetValue(section + "\n" + key, out string text);
+            if (inFile) entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
             entries.Add(entry);
-            Save();
+            // The file is written again only when it lacks this entry.
+            if (!inFile) Save();
             return entry;
         }
 

@@ -16,11 +16,6 @@ namespace DunGen
             get { return AllDoorways.FindAll(d => d.ConnectedDoorway == null); }
         }
 
-        public List<Doorway> UsedDoorways
-        {
-            get { return AllDoorways.FindAll(d => d.ConnectedDoorway != null); }
-        }
-
         // The room's box in world space: the square cell from the floor up to the ceiling.
         public Bounds Bounds
         {

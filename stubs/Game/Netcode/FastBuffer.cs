@@ -11,28 +11,21 @@ namespace Unity.Netcode
         {
             public byte[] Data;
             public int Length;
-            public int MaxSize;
         }
 
         private Store store;
 
-        public FastBufferWriter(int size, Allocator allocator, int maxSize = -1)
+        public FastBufferWriter(int size, Allocator allocator)
         {
-            store = new Store { Data = new byte[size], MaxSize = Math.Max(size, maxSize) };
+            store = new Store { Data = new byte[size] };
         }
 
-        public int Length => store.Length;
-
-        // Grows up to maxSize; past that it throws, as Netcode does.
+        // Past the writer's size it throws, as Netcode does.
         public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0)
         {
             if (size < 0) size = value.Length;
             int end = store.Length + size;
-            if (end > store.Data.Length)
-            {
-                if (end > store.MaxSize) throw new OverflowException("Writing past the end of the buffer");
-                Array.Resize(ref store.Data, Math.Min(store.MaxSize, Math.Max(end, store.Data.Length * 2)));
-            }
+            if (end > store.Data.Length) throw new OverflowException("Writing past the end of the buffer");
             Array.Copy(value, offset, store.Data, store.Length, size);
             store.Length = end;
         }

@@ -20,13 +20,10 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
 
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => connectedIds;
         public CustomMessagingManager CustomMessagingManager { get; private set; }
-        public event Action<ulong> OnClientConnectedCallback;
 
         private readonly List<ulong> connectedIds = new List<ulong>();
         private TcpListener listener;
@@ -82,7 +79,7 @@ namespace Unity.Netcode
             listener = null;
             foreach (TcpClient c in peers.Values) c.Close();
             Reset();
-            IsServer = IsClient = IsListening = false;
+            IsServer = IsListening = false;
             CustomMessagingManager = null;
         }
 
@@ -90,7 +87,7 @@ namespace Unity.Netcode
         {
             Reset();
             IsServer = server;
-            IsClient = IsListening = true;
+            IsListening = true;
             CustomMessagingManager = new CustomMessagingManager(this);
         }
 
@@ -154,11 +151,7 @@ namespace Unity.Netcode
             {
                 c.GetStream().Write(BitConverter.GetBytes(id), 0, 8);
                 p[id] = c;
-                q.Enqueue(() =>
-                {
-                    connectedIds.Add(id);
-                    OnClientConnectedCallback?.Invoke(id);
-                });
+                q.Enqueue(() => connectedIds.Add(id));
                 ReadFrames(new BinaryReader(c.GetStream()), id, q);
             }
             catch (Exception) { }
@@ -173,11 +166,7 @@ namespace Unity.Netcode
             {
                 BinaryReader r = new BinaryReader(c.GetStream());
                 ulong id = r.ReadUInt64();
-                q.Enqueue(() =>
-                {
-                    LocalClientId = id;
-                    OnClientConnectedCallback?.Invoke(id);
-                });
+                q.Enqueue(() => LocalClientId = id);
                 ReadFrames(r, null, q);
             }
             catch (Exception) { }

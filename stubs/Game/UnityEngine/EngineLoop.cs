@@ -32,7 +32,6 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal float resumeAt;
         internal bool endOfFrame;
-        internal Coroutine waitFor;
         internal bool done;
         internal int steppedFrame;
     }
@@ -45,15 +44,11 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
 
-        // Raised at the start of each frame, after Time is set and before any Update.
-        public static event Action FrameStart;
-
         public static void RunFrame(float deltaTime)
         {
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.frameCount++;
-            FrameStart?.Invoke();
             var list = new List<MonoBehaviour>();
             foreach (var b in Behaviours)
                 if (Runs(b)) list.Add(b);
@@ -72,23 +67,6 @@ namespace UnityEngine
             Resume(true);
             Keyboard.current.EndFrame();
             DestroyDoomed();
-        }
-
-        // Destroys every live object at once and puts the clock back to 0.
-        public static void Reset()
-        {
-            routines.Clear();
-            foreach (var o in Object.Live.ToArray())
-                if (o is GameObject g && g.transform.parentTransform is null) g.DestroyNow();
-            foreach (var o in Object.Live.ToArray()) o.DestroyNow();
-            Object.Live.Clear();
-            Behaviours.Clear();
-            Physics.Boxes.Clear();
-            Doomed.Clear();
-            Time.time = 0f;
-            Time.deltaTime = 0f;
-            Time.frameCount = 0;
-            Keyboard.current.ReleaseAll();
         }
 
         static bool Runs(MonoBehaviour b) => !b.objectDestroyed && b.enabled && b.attachedTo is object && b.attachedTo.activeInHierarchy;
@@ -141,7 +119,6 @@ namespace UnityEngine
         {
             c.steppedFrame = Time.frameCount;
             c.endOfFrame = false;
-            c.waitFor = null;
             c.resumeAt = 0f;
             while (true)
             {
@@ -175,7 +152,6 @@ namespace UnityEngine
                 }
                 if (y is WaitForSeconds w) c.resumeAt = Time.time + w.seconds;
                 else if (y is WaitForEndOfFrame) c.endOfFrame = true;
-                else if (y is Coroutine other) c.waitFor = other;
                 return;
             }
         }
@@ -198,7 +174,7 @@ namespace UnityEngine
                     continue;
                 }
                 if (c.endOfFrame || c.steppedFrame == Time.frameCount) continue;
-                if (c.waitFor != null ? !c.waitFor.done : Time.time < c.resumeAt) continue;
+                if (Time.time < c.resumeAt) continue;
                 Step(c);
             }
             routines.RemoveAll(c => c.done);

@@ -43,23 +43,12 @@ namespace UnityEngine.InputSystem
 
         public void Release(Key key)
         {
-            var k = this[key];
-            if (k.isPressed) k.wasReleasedThisFrame = true;
-            k.isPressed = false;
+            this[key].isPressed = false;
         }
 
         internal void EndFrame()
         {
-            foreach (var k in keys.Values)
-            {
-                k.wasPressedThisFrame = false;
-                k.wasReleasedThisFrame = false;
-            }
-        }
-
-        internal void ReleaseAll()
-        {
-            keys.Clear();
+            foreach (var k in keys.Values) k.wasPressedThisFrame = false;
         }
     }
 }
@@ -76,6 +65,5 @@ namespace UnityEngine.InputSystem.Controls
         public Key keyCode { get; }
         public bool isPressed { get; internal set; }
         public bool wasPressedThisFrame { get; internal set; }
-        public bool wasReleasedThisFrame { get; internal set; }
     }
 }

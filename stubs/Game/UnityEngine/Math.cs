@@ -18,12 +18,6 @@ namespace UnityEngine
             this.a = a;
         }
 
-        public Color(float r, float g, float b) : this(r, g, b, 1f)
-        {
-        }
-
-        public static Color white => new Color(1f, 1f, 1f, 1f);
-
         public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
         public static Color operator *(Color x, float d) => new Color(x.r * d, x.g * d, x.b * d, x.a * d);
     }
@@ -42,15 +36,6 @@ namespace UnityEngine
 
         public Vector3 center { get { return c; } set { c = value; } }
         public Vector3 size { get { return e * 2f; } set { e = value * 0.5f; } }
-        public Vector3 extents { get { return e; } set { e = value; } }
-        public Vector3 min => c - e;
-        public Vector3 max => c + e;
-
-        public void SetMinMax(Vector3 min, Vector3 max)
-        {
-            e = (max - min) * 0.5f;
-            c = min + e;
-        }
 
         public bool Contains(Vector3 p)
         {
@@ -62,11 +47,6 @@ namespace UnityEngine
         {
             e += new Vector3(amount, amount, amount) * 0.5f;
         }
-
-        public void Encapsulate(Vector3 point)
-        {
-            SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
-        }
     }
 
     public static class Mathf
@@ -75,27 +55,15 @@ namespace UnityEngine
         public const float Infinity = float.PositiveInfinity;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public static readonly float Epsilon = float.Epsilon;
-
-        public static float Sin(float f) => (float)Math.Sin(f);
-        public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int i) => Math.Abs(i);
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
-        public static float Floor(float f) => (float)Math.Floor(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
-        public static float Clamp01(float v) => Clamp(v, 0f, 1f);
-        public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-
-        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
     }
 
     // Game time, advanced by EngineLoop.RunFrame.
@@ -120,17 +88,10 @@ namespace UnityEngine
 
         // min inclusive, max exclusive.
         public static int Range(int minInclusive, int maxExclusive) => minInclusive >= maxExclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);
-
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
     }
 
     public struct LayerMask
     {
-        public int value;
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
-
         // The layers this stand-in knows: Default 0, Player 3, Room 8, Colliders 11.
         public static int NameToLayer(string layerName)
         {

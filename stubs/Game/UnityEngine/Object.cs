@@ -102,19 +102,9 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static T Instantiate<T>(T original) where T : Object
+        public static GameObject Instantiate(GameObject original)
         {
-            if (original is GameObject go) return (T)(Object)CloneTree(go, new Dictionary<Object, Object>());
-            if (original is Component c)
-            {
-                var map = new Dictionary<Object, Object>();
-                CloneTree(c.attachedTo, map);
-                return (T)map[c];
-            }
-            var copy = (Object)original.MemberwiseClone();
-            copy.Register();
-            copy.name = original.name + "(Clone)";
-            return (T)copy;
+            return CloneTree(original, new Dictionary<Object, Object>());
         }
 
         // Copies the hierarchy, remaps references into it, then wakes the copies.

@@ -12,28 +12,17 @@ namespace UnityEngine
         Collide
     }
 
-    [Flags]
-    public enum CollisionFlags
-    {
-        None = 0,
-        Sides = 1,
-        Above = 2,
-        Below = 4
-    }
-
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider?.transform;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
     }
 
     public class BoxCollider : Collider
@@ -65,10 +54,9 @@ namespace UnityEngine
 
         // Sideways: no move if the capsule (lifted by stepOffset) would overlap something at the new spot.
         // Down: feet snap onto a floor found by a ray from 0.5 m above them.
-        public CollisionFlags Move(Vector3 motion)
+        public void Move(Vector3 motion)
         {
-            if (!enabled) return CollisionFlags.None;
-            var flags = CollisionFlags.None;
+            if (!enabled) return;
             var t = transform;
             var flat = new Vector3(motion.x, 0f, motion.z);
             if (flat.sqrMagnitude > 0f)
@@ -78,14 +66,13 @@ namespace UnityEngine
                 float half = Mathf.Max(0f, height * 0.5f - radius);
                 var bottom = mid + Vector3.up * (Mathf.Min(stepOffset, 2f * half) - half);
                 var top = mid + Vector3.up * half;
-                if (Physics.CheckCapsule(bottom, top, radius, WalkMask, QueryTriggerInteraction.Ignore)) flags |= CollisionFlags.Sides;
-                else t.position = p;
+                if (!Physics.CheckCapsule(bottom, top, radius, WalkMask, QueryTriggerInteraction.Ignore)) t.position = p;
             }
             if (motion.y > 0f)
             {
                 t.position += Vector3.up * motion.y;
                 isGrounded = false;
-                return flags;
+                return;
             }
             var feet = t.position + t.rotation * center - Vector3.up * (height * 0.5f);
             if (Physics.Raycast(feet + Vector3.up * 0.5f, Vector3.down, out var hit, 0.5f + Mathf.Max(-motion.y, 0.45f),
@@ -93,14 +80,12 @@ namespace UnityEngine
             {
                 t.position += Vector3.up * (hit.point.y - feet.y);
                 isGrounded = true;
-                flags |= CollisionFlags.Below;
             }
             else
             {
                 t.position += Vector3.up * motion.y;
                 isGrounded = false;
             }
-            return flags;
         }
     }
 
@@ -108,7 +93,6 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
 
         internal static readonly List<BoxCollider> Boxes = new List<BoxCollider>();
 
@@ -116,10 +100,6 @@ namespace UnityEngine
         public static void SyncTransforms()
         {
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, query);
 
         // The nearest hit; a box the ray starts inside is not hit.
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
@@ -131,7 +111,7 @@ namespace UnityEngine
             var dir = direction / len;
             bool any = false;
             float best = maxDistance;
-            foreach (var b in Candidates(layerMask, query))
+            foreach (var b in Candidates(layerMask))
             {
                 b.Box(out var c, out var r, out var h);
                 var inv = Quaternion.Inverse(r);
@@ -159,7 +139,7 @@ namespace UnityEngine
         {
             var mid = (start + end) * 0.5f;
             float reach = (end - start).magnitude * 0.5f + radius;
-            foreach (var b in Candidates(layerMask, query))
+            foreach (var b in Candidates(layerMask))
             {
                 b.Box(out var c, out var r, out var h);
                 if ((mid - c).magnitude > h.magnitude + reach) continue;
@@ -169,13 +149,12 @@ namespace UnityEngine
             return false;
         }
 
-        static IEnumerable<BoxCollider> Candidates(int mask, QueryTriggerInteraction q)
+        static IEnumerable<BoxCollider> Candidates(int mask)
         {
             foreach (var b in Boxes)
             {
                 var go = b.attachedTo;
                 if (b.objectDestroyed || !b.enabled || go is null || (mask & (1 << go.layer)) == 0) continue;
-                if (b.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
                 if (go.activeInHierarchy) yield return b;
             }
         }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's rendering side: Renderer, Material (a colour and keyword store), Light, Camera,
+// Stand-in for the Unity engine's rendering side: Renderer, Material (a colour store), Light, Camera,
 // Texture2D (encodes a real PNG), ScreenCapture (nothing is rendered: a blank picture); and AI NavMeshObstacle.
 using System;
 using System.Collections.Generic;
@@ -36,12 +36,6 @@ namespace UnityEngine
             }
             set { shared = (Material[])value.Clone(); }
         }
-
-        public Material material
-        {
-            get { return shared.Length > 0 ? materials[0] : null; }
-            set { sharedMaterial = value; }
-        }
     }
 
     public class MeshRenderer : Renderer
@@ -51,7 +45,6 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
-        readonly HashSet<string> keywords = new HashSet<string>();
         internal Renderer owner;
 
         public Material()
@@ -62,13 +55,6 @@ namespace UnityEngine
         {
             name = source.name;
             colors = new Dictionary<string, Color>(source.colors);
-            keywords = new HashSet<string>(source.keywords);
-        }
-
-        public Color color
-        {
-            get { return GetColor("_Color"); }
-            set { SetColor("_Color", value); }
         }
 
         // A property exists once it has been set.
@@ -81,17 +67,14 @@ namespace UnityEngine
             colors[name] = value;
         }
 
+        // Nothing is rendered here, so a shader keyword changes nothing.
         public void EnableKeyword(string keyword)
         {
-            keywords.Add(keyword);
         }
-
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Light : Behaviour
     {
-        public float intensity { get; set; } = 1f;
     }
 
     public class Camera : Behaviour
@@ -199,7 +182,6 @@ namespace UnityEngine.AI
     {
         public NavMeshObstacleShape shape { get; set; } = NavMeshObstacleShape.Capsule;
         public Vector3 size { get; set; } = Vector3.one;
-        public Vector3 center { get; set; }
         public bool carving { get; set; }
         public bool carveOnlyStationary { get; set; } = true;
     }

@@ -1,10 +1,9 @@
 // Stand-in for the Unity engine: Transform, a parent/child hierarchy of local position, rotation and scale.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
@@ -18,18 +17,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
 
         public Vector3 localScale { get; set; } = Vector3.one;
-
-        public Transform parent
-        {
-            get { return parentTransform; }
-            set { SetParent(value); }
-        }
-
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
-        public IEnumerator GetEnumerator() => children.GetEnumerator();
 
         public Vector3 position
         {
@@ -77,13 +64,6 @@ namespace UnityEngine
         }
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public void SetParent(Transform p)
-        {
-            SetParent(p, true);
-        }
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
