@@ -1,8 +1,10 @@
-// Stand-in for update.exe, the joystick shifter's updater: copies what the update unpacked into update/
-// (in the working folder) over the program's folder, then starts the joystick shifter again.
+// Stand-in for update.exe, the joystick shifter's updater: ends the joystick shifter that runs from its folder,
+// copies what the update unpacked into update/ (in the working folder) over the program's folder, keeps the
+// user's settings from settings.old but the update's version, then starts the joystick shifter again.
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Xml;
 
 namespace Updater
 {
@@ -12,15 +14,44 @@ namespace Updater
         {
             string program = AppDomain.CurrentDomain.BaseDirectory;
             string update = Path.GetFullPath("update");
+            string joystick = Path.Combine(program, "Joystick.exe");
+            Process running = Running(joystick);
+            if (running != null)
+            {
+                running.CloseMainWindow();
+                if (!running.WaitForExit(5000))
+                {
+                    running.Kill();
+                    running.WaitForExit();
+                }
+            }
             foreach (string file in Directory.GetFiles(update, "*", SearchOption.AllDirectories))
             {
                 string target = Path.Combine(program, file.Substring(update.Length + 1));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
-                // A new file rather than a rewrite of one that may still be running.
                 File.Delete(target);
                 File.Copy(file, target);
             }
-            string joystick = Path.Combine(program, "Joystick.exe");
+            if (File.Exists(Path.Combine(update, "settings.xml")) && File.Exists("settings.old"))
+            {
+                // The user's keys, positions, advanced settings and joystick stay; the version is the update's.
+                string settings = Path.Combine(program, "settings.xml");
+                XmlDocument kept = new XmlDocument();
+                kept.Load("settings.old");
+                XmlDocument brought = new XmlDocument();
+                brought.Load(settings);
+                XmlNode version = kept.ImportNode(brought.SelectSingleNode("/Nini/Section[@Name='Version']"), true);
+                XmlNode old = kept.SelectSingleNode("/Nini/Section[@Name='Version']");
+                if (old != null)
+                {
+                    kept.DocumentElement.ReplaceChild(version, old);
+                }
+                else
+                {
+                    kept.DocumentElement.AppendChild(version);
+                }
+                kept.Save(settings);
+            }
             if (Type.GetType("Mono.Runtime") != null)
             {
                 Process.Start("mono", "\"" + joystick + "\"");
@@ -29,6 +60,26 @@ namespace Updater
             {
                 Process.Start(joystick);
             }
+        }
+
+        private static Process Running(string joystick)
+        {
+            if (File.Exists("/proc/self/stat"))
+            {
+                // Under Mono the program runs as mono-sgen: the joystick shifter is the updater's parent.
+                string stat = File.ReadAllText("/proc/self/stat");
+                int parent = int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]);
+                string command = File.ReadAllText("/proc/" + parent + "/cmdline");
+                return command.Contains("Joystick.exe") ? Process.GetProcessById(parent) : null;
+            }
+            foreach (Process process in Process.GetProcessesByName("Joystick"))
+            {
+                if (string.Equals(process.MainModule.FileName, joystick, StringComparison.OrdinalIgnoreCase))
+                {
+                    return process;
+                }
+            }
+            return null;
         }
     }
 }
