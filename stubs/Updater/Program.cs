@@ -41,15 +41,7 @@ namespace Updater
                 XmlDocument brought = new XmlDocument();
                 brought.Load(settings);
                 XmlNode version = kept.ImportNode(brought.SelectSingleNode("/Nini/Section[@Name='Version']"), true);
-                XmlNode old = kept.SelectSingleNode("/Nini/Section[@Name='Version']");
-                if (old != null)
-                {
-                    kept.DocumentElement.ReplaceChild(version, old);
-                }
-                else
-                {
-                    kept.DocumentElement.AppendChild(version);
-                }
+                kept.DocumentElement.ReplaceChild(version, kept.SelectSingleNode("/Nini/Section[@Name='Version']"));
                 kept.Save(settings);
             }
             if (Type.GetType("Mono.Runtime") != null)
