@@ -570,11 +570,17 @@ namespace Shifter
         }
 
         /// <summary>
-        /// Destroys the copies and the barrier, shows hidden connectors again, then empties both
-        /// lists so a second call does nothing.
+        /// Destroys the copies (with the materials that tinting gave them) and the barrier, shows
+        /// hidden connectors again, then empties both lists so a second call does nothing.
         /// </summary>
         static void RemoveSeal(Seal seal)
         {
+            // A tinted copy's own materials are not destroyed with it.
+            if (Plugin.DebugTint.Value)
+                foreach (var go in seal.Spawned)
+                    if (go != null)
+                        foreach (var r in go.GetComponentsInChildren<Renderer>(true))
+                            foreach (var m in r.materials) UnityEngine.Object.Destroy(m);
             foreach (var go in seal.Spawned) if (go != null) UnityEngine.Object.Destroy(go);
             foreach (var go in seal.Hidden) if (go != null) go.SetActive(true);
             seal.Spawned.Clear(); seal.Hidden.Clear();

@@ -1525,6 +1525,8 @@ namespace Shifter
         private void StartEvent(PlayerControllerB trigger)
         {
             pendingSeal.Clear();
+            // A tease skips UpdateHerd, so the last shift's herd sets must not carry over.
+            herdRoute.Clear(); herdSides.Clear();
 
             // The first shift of the round can be a tease: one opening, short. Every later
             // shift is the full thing.
@@ -1669,9 +1671,10 @@ namespace Shifter
             int added = 0;
             foreach (KeyValuePair<float, int> r in ranked)
             {
-                // The best-ranked openings are appended first. Only count new ones are added.
+                // The seal loop starts at the list end, so the best-ranked opening goes last and each
+                // next one in front of the ones added before it. Only count new ones are added.
                 if (added >= count) break;
-                pendingSeal.Add(r.Value);
+                pendingSeal.Insert(pendingSeal.Count - added, r.Value);
                 added++;
             }
             return added;
@@ -1957,6 +1960,8 @@ namespace Shifter
             int n = 0;
             foreach (int idx in picks)
             {
+                // The interior can be torn down during the waits; the tour then ends and puts the camera back.
+                if (state == null) break;
                 DunGen.Doorway d = state.Connections[idx].A;
                 // The photo looks from the cave side of the opening.
                 if (!state.IsCave(d.Tile)) d = state.Connections[idx].B;
@@ -1980,9 +1985,11 @@ namespace Shifter
 
                 yield return Capture(Path.Combine(dir, n.ToString("00") + "_opening" + idx + "_A_before.png"));
                 // This only changes this machine's state. Nothing is broadcast to other players.
+                if (state == null) break;
                 state.ApplySeal(idx);
                 yield return new WaitForSeconds(1.2f);
                 yield return Capture(Path.Combine(dir, n.ToString("00") + "_opening" + idx + "_B_after.png"));
+                if (state == null) break;
                 state.RemoveSeal(idx);
                 n++;
             }

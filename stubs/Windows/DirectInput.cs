@@ -1,6 +1,8 @@
-// Stand-in for Microsoft.DirectX.DirectInput (Managed DirectX): one game controller, "Stand-in joystick",
-// attached while joystick.txt exists in the working folder. Each poll reads that file: line 1 "X Y" in the
-// raw range 0..65535, line 2 (optional) the numbers of the pressed buttons.
+// Stand-in for Microsoft.DirectX.DirectInput (Managed DirectX): a game controller, "Stand-in joystick",
+// attached while joystick.txt exists in the working folder, and a second, "Stand-in joystick 2", while
+// joystick2.txt does. Each poll reads the device's file: line 1 "X Y" in the raw range 0..65535, line 2
+// (optional) the numbers of the pressed buttons. As in DirectInput, a device is acquired only once its
+// data format is set, and its format is not changed while it is acquired.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -67,9 +69,12 @@ namespace Microsoft.DirectX.DirectInput
         public static List<DeviceInstance> GetDevices(DeviceClass deviceClass, EnumDevicesFlags flags)
         {
             List<DeviceInstance> devices = new List<DeviceInstance>();
-            if (File.Exists(Device.FileName))
+            for (int i = 0; i < Device.FileNames.Length; i++)
             {
-                devices.Add(new DeviceInstance { InstanceGuid = Device.StandInGuid, InstanceName = Device.StandInName });
+                if (File.Exists(Device.FileNames[i]))
+                {
+                    devices.Add(new DeviceInstance { InstanceGuid = Device.StandInGuid(i), InstanceName = Device.StandInNames[i] });
+                }
             }
             return devices;
         }
@@ -139,13 +144,14 @@ namespace Microsoft.DirectX.DirectInput
 
     public class Device
     {
-        internal const string FileName = "joystick.txt";
-        internal const string StandInName = "Stand-in joystick";
-        internal static readonly Guid StandInGuid = new Guid("5354414e-442d-494e-4a4f-595354494b31");
+        internal static readonly string[] FileNames = { "joystick.txt", "joystick2.txt" };
+        internal static readonly string[] StandInNames = { "Stand-in joystick", "Stand-in joystick 2" };
         private const int XId = 0x0001;
         private const int YId = 0x0102;
         private const int ButtonCount = 32;
 
+        private readonly int number;
+        private bool formatSet;
         private bool acquired;
         private int rawX = 32768;
         private int rawY = 32768;
@@ -153,6 +159,7 @@ namespace Microsoft.DirectX.DirectInput
 
         public Device(Guid instance)
         {
+            this.number = instance.ToByteArray()[15];
             this.Properties = new DeviceProperties();
             this.Objects = new List<DeviceObjectInstance>();
             this.Objects.Add(new DeviceObjectInstance { ObjectId = XId, ObjectType = ObjectTypeGuid.XAxis });
@@ -177,10 +184,19 @@ namespace Microsoft.DirectX.DirectInput
 
         public void SetDataFormat(DeviceDataFormat format)
         {
+            if (this.acquired)
+            {
+                throw new InputException();
+            }
+            this.formatSet = true;
         }
 
         public void Acquire()
         {
+            if (!this.formatSet)
+            {
+                throw new InputException();
+            }
             this.Read();
             this.acquired = true;
         }
@@ -201,18 +217,23 @@ namespace Microsoft.DirectX.DirectInput
 
         public override string ToString()
         {
-            return StandInName;
+            return StandInNames[this.number];
+        }
+
+        internal static Guid StandInGuid(int number)
+        {
+            return new Guid(0x5354414e, 0x442d, 0x494e, new byte[] { 0x4a, 0x4f, 0x59, 0x53, 0x54, 0x49, 0x4b, (byte)number });
         }
 
         // The file gone is the device unplugged; a line being rewritten (fewer than two numbers) keeps the last reading.
         private void Read()
         {
-            if (!File.Exists(FileName))
+            if (!File.Exists(FileNames[this.number]))
             {
                 this.acquired = false;
                 throw new InputLostException();
             }
-            string[] lines = File.ReadAllLines(FileName);
+            string[] lines = File.ReadAllLines(FileNames[this.number]);
             string[] xy = lines.Length > 0 ? lines[0].Split((char[])null, StringSplitOptions.RemoveEmptyEntries) : new string[0];
             if (xy.Length < 2)
             {

@@ -37,6 +37,22 @@ namespace Joystick.Tests
                 Assert.Equal(new[] { "No joystick found" }, run.Boxes);
                 Assert.True(run.Form.IsDisposed);
             }
+            // The saved joystick is polled, also when it is not the last one listed (the first stick is in gear 1).
+            using (Run run = new Run(new[] { "0 0", "32768 0" }, new string[0]))
+            {
+                run.Tick();
+                run.Tick();
+                Assert.Equal(new[] { "key 1 down", "key 1 down" }, run.Keys());
+            }
+            // The saved joystick is no longer attached: the one there is used.
+            using (Run run = new Run(Run.Neutral, "Joysticks", "joystick", "1"))
+            {
+                Assert.Equal("Stand-in joystick", run.Find<ListBox>("ListBox1").SelectedItem.ToString());
+                run.Stick("0 0");
+                run.Tick();
+                run.Tick();
+                Assert.Contains("key 1 down", run.Keys());
+            }
         }
 
         [Fact]
@@ -104,6 +120,20 @@ namespace Joystick.Tests
         [Fact]
         public void ChooseAndSaveTheJoystick()
         {
+            // Two sticks, the first in gear 1, the second (the saved one) in gear 3: the chosen one is polled.
+            using (Run run = new Run(new[] { "0 0", "32768 0" }, new[] { "Joysticks", "joystick", "1" }))
+            {
+                run.Tick();
+                run.Tick();
+                Assert.Equal(new[] { "key 3 down", "key 3 down" }, run.Keys());
+                run.Find<TabControl>("TabControl1").SelectedIndex = 3;
+                run.Find<ListView>("ListView1").Items[0].Selected = true;
+                run.Tick();
+                run.Tick();
+                Assert.Equal(new[] { "key 1 down" }, run.Keys().Distinct());
+                run.Find<Button>("Button2").PerformClick();
+                Assert.Equal("0", run.Setting("Joysticks", "joystick"));
+            }
             using (Run run = new Run())
             {
                 run.Find<TabControl>("TabControl1").SelectedIndex = 3;

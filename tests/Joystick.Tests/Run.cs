@@ -13,7 +13,8 @@ using shifter.Joystick;
 namespace Joystick.Tests
 {
     // One start of the joystick shifter as its Main starts it, in a temp working folder with the shipped
-    // settings.xml (with the given section, key, value triples set) and, or not, a joystick.txt. Key lines are caught from Console.Out;
+    // settings.xml (with the given section, key, value triples set) and, or not, a joystick.txt (and a joystick2.txt
+    // for a second stick). Key lines are caught from Console.Out;
     // message boxes are answered Yes or OK and their captions kept.
     public sealed class Run : IDisposable
     {
@@ -28,6 +29,11 @@ namespace Joystick.Tests
         private readonly System.Windows.Forms.Timer answerer = new System.Windows.Forms.Timer { Interval = 50 };
 
         public Run(string joystick = Neutral, params string[] settings)
+            : this(new[] { joystick, null }, settings)
+        {
+        }
+
+        public Run(string[] sticks, string[] settings)
         {
             Directory.CreateDirectory(this.Folder);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.xml"), this.In("settings.xml"));
@@ -37,9 +43,13 @@ namespace Joystick.Tests
                 source.Configs[settings[i]].Set(settings[i + 1], settings[i + 2]);
             }
             source.Save();
-            if (joystick != null)
+            if (sticks[0] != null)
             {
-                this.Stick(joystick);
+                this.Stick(sticks[0]);
+            }
+            if (sticks[1] != null)
+            {
+                File.WriteAllText(this.In("joystick2.txt"), sticks[1]);
             }
             Environment.CurrentDirectory = this.Folder;
             Console.SetOut(this.keys);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
@@ -190,6 +191,8 @@ namespace Shifter.Tests
                 Plugin.FirstShiftTease.Value = false;
                 Plugin.MaxChangesPerSecond.Value = 4f;
                 Plugin.AheadReplanSeconds.Value = 3f;
+                Plugin.AheadCount.Value = 6;
+                Plugin.MaxSealedAtOnce.Value = 4;
                 if (ignoreCrawler) Plugin.HerdIgnoreEnemies.Value = " crawler, HOARDING BUG";
             }))
             {
@@ -202,6 +205,9 @@ namespace Shifter.Tests
                     Assert.Subset(r.Queued.ToHashSet(), route.ToHashSet());
                     return;
                 }
+                // Six openings ahead are queued, but only four may be sealed: the side passages go first.
+                Assert.True(r.RunUntil(() => r.State.Sealed.Count == 4, 35f));
+                Assert.Equal(Harness.Get<HashSet<int>>(Harness.Manager, "herdSides").OrderBy(c => c), r.State.Sealed.Keys.OrderBy(c => c));
                 while (r.Time < 45f)
                 {
                     r.Session.RunFrame();
