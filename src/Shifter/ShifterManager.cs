@@ -1241,7 +1241,6 @@ namespace Shifter
             phase = Phase.Idle;
             pendingSeal.Clear();
             tracks.Clear();
-            herdRoute.Clear(); herdSides.Clear();
             // Even right after a scan, no shift can start for the first 30 s.
             cooldownUntil = Time.time + 30f;
         }
