@@ -180,16 +180,16 @@ namespace Shifter
         {
             float secs = CooldownFor(far);
             Block(far, secs);
-            NetworkManager nmB = NetworkManager.Singleton;
-            if (nmB == null) return;
+            NetworkManager nm = NetworkManager.Singleton;
+            if (nm == null) return;
             // The host blocks itself and tells clients directly. A client asks the host, which
             // then rebroadcasts to everyone, the sender included.
-            if (nmB.IsServer) BroadcastSwapCooldown(far, secs);
-            else using (FastBufferWriter wB = new FastBufferWriter(4, Unity.Collections.Allocator.Temp))
+            if (nm.IsServer) BroadcastSwapCooldown(far, secs);
+            else using (FastBufferWriter w = new FastBufferWriter(4, Unity.Collections.Allocator.Temp))
             {
                 byte[] b = new byte[] { far ? (byte)1 : (byte)0 };
-                wB.WriteBytesSafe(b);
-                nmB.CustomMessagingManager.SendNamedMessage(MsgSwapDone, NetworkManager.ServerClientId, wB, NetworkDelivery.Reliable);
+                w.WriteBytesSafe(b);
+                nm.CustomMessagingManager.SendNamedMessage(MsgSwapDone, NetworkManager.ServerClientId, w, NetworkDelivery.Reliable);
             }
         }
 
@@ -279,27 +279,27 @@ namespace Shifter
             bool graceWindow = Time.time < (guardUntil - 2.5f);
             bool inAir = me.thisController != null && !me.thisController.isGrounded;
 
-      // In the first 0.5 s, being airborne and more than 0.9 below the destination triggers it. At
-      // any time in the 3 s, 6 m below triggers it.
-      if ((graceWindow && inAir && drop < -0.9f) || drop < -6f)
+            // In the first 0.5 s, being airborne and more than 0.9 below the destination triggers it. At
+            // any time in the 3 s, 6 m below triggers it.
+            if ((graceWindow && inAir && drop < -0.9f) || drop < -6f)
             {
                 guardUntil = 0f;
                 Plugin.Log.LogError("Swap safety net: player fell out of the level after a swap, putting them back.");
-        Plugin.Chat("Swap safety net triggered - put you back.");
-        CharacterController gcc = me.thisController;
+                Plugin.Chat("Swap safety net triggered - put you back.");
+                CharacterController cc = me.thisController;
                 // The CharacterController must be disabled while the transform is set, or it keeps
                 // its own position and the move does not take.
-                if (gcc != null) gcc.enabled = false;
+                if (cc != null) cc.enabled = false;
                 me.transform.position = guardOrigin;
                 me.transform.localEulerAngles = new Vector3(0f, guardOriginYaw, 0f);
                 if (TargetYRot != null) TargetYRot.SetValue(me, guardOriginYaw);
                 me.serverPlayerPosition = guardOrigin;
-                if (gcc != null) gcc.enabled = true;
+                if (cc != null) cc.enabled = true;
                 me.teleportedLastFrame = true;
                 me.ResetFallGravity();
-        // Moves the physics colliders now, so raycasts later in this frame see the player at the
-        // restored spot.
-        Physics.SyncTransforms();
+                // Moves the physics colliders now, so raycasts later in this frame see the player at the
+                // restored spot.
+                Physics.SyncTransforms();
             }
         }
 
