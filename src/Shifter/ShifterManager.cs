@@ -594,15 +594,14 @@ namespace Shifter
                 for (int s = 0; s < 2; s++)
                 {
                     DunGen.Doorway d = s == 0 ? c.B : c.A;
-                    DunGen.Tile inside = s == 0 ? c.A.Tile : c.B.Tile;
-                    // Here "from" is the tile being entered and "inside" is the one left. They are
-                    // passed as FindSameRoomLoop's into and from.
-                    DunGen.Tile from = d.Tile;
-                    if (!state.IsCave(from) || !state.IsCave(inside)) continue;
+                    DunGen.Tile from = s == 0 ? c.A.Tile : c.B.Tile;
+                    // d is the doorway on the tile being entered.
+                    DunGen.Tile into = d.Tile;
+                    if (!state.IsCave(into) || !state.IsCave(from)) continue;
                     total++;
-                    DunGen.Doorway back;
-                    if (FindSameRoomLoop(from, d, inside, out back) != null) loops++;
-                    if (FindFarTwin(from, d, inside, out back) != null) far++;
+                    DunGen.Doorway twinEntry;
+                    if (FindSameRoomLoop(into, d, from, out twinEntry) != null) loops++;
+                    if (FindFarTwin(into, d, from, out twinEntry) != null) far++;
                 }
             }
 
@@ -740,10 +739,10 @@ namespace Shifter
             {
                 // Offsets are taken in the entered tile's frame, so the pattern turns with the
                 // tile.
-                Vector3 off2 = ti.TransformDirection(off);
+                Vector3 worldOff = ti.TransformDirection(off);
                 // Each probe starts 1 m up and casts 6 m down. Both hits must be within 0.12 m of
                 // each other.
-                if (!SameRay(a + off2 + Vector3.up * 1f, Vector3.down, b + qRel * off2 + Vector3.up * 1f, Vector3.down, 6f, mask, GeomTol))
+                if (!SameRay(a + worldOff + Vector3.up * 1f, Vector3.down, b + qRel * worldOff + Vector3.up * 1f, Vector3.down, 6f, mask, GeomTol))
                 { why = "different floor"; return false; }
             }
             // The ceiling allows 0.25 m, looser than the floor's 0.12 m.
@@ -755,10 +754,10 @@ namespace Shifter
             for (int i = 0; i < 16; i++)
             {
                 Vector3 da = Quaternion.Euler(0f, i * 22.5f, 0f) * ti.forward;
-                Vector3 db2 = qRel * da;
+                Vector3 db = qRel * da;
                 foreach (float h in heights)
                 {
-                    if (!SameRay(a + Vector3.up * h, da, b + Vector3.up * h, db2, 6f, mask, 0.2f))
+                    if (!SameRay(a + Vector3.up * h, da, b + Vector3.up * h, db, 6f, mask, 0.2f))
                     { why = "different rocks/walls nearby"; return false; }
                 }
             }
