@@ -310,11 +310,11 @@ namespace Shifter
             bool onlyLoops = Plugin.OnlyLoops.Value;
             bool onlyFar = Plugin.OnlyFarSwaps.Value;
             bool debug = onlyLoops || onlyFar;
-            bool scope = Plugin.SwapsOnlyDuringShifts.Value;
+            bool shiftsOnly = Plugin.SwapsOnlyDuringShifts.Value;
 
             // Debug modes bypass both LoopEnabled and arming. Otherwise swaps need loops enabled
             // and, in shift-only mode, at least one armed charge.
-            if (state == null || (!debug && (!Plugin.LoopEnabled.Value || (scope && loopsArmed <= 0))))
+            if (state == null || (!debug && (!Plugin.LoopEnabled.Value || (shiftsOnly && loopsArmed <= 0))))
             {
                 loopPending = false;
                 return;
@@ -434,10 +434,10 @@ namespace Shifter
 
                     if (doFar || doLoop)
                     {
-                        DunGen.DoorwayConnection cc = state.Connections[loopIdx];
+                        DunGen.DoorwayConnection conn = state.Connections[loopIdx];
                         // The doorway on the tile being entered. Candidates must share its slot
                         // index.
-                        DunGen.Doorway entry = cc.A.Tile == now ? cc.A : cc.B;
+                        DunGen.Doorway entry = conn.A.Tile == now ? conn.A : conn.B;
 
                         List<KeyValuePair<DunGen.Tile, DunGen.Doorway>> candidates = doFar
                             ? FarCandidates(now, entry, myLastTile)
