@@ -98,11 +98,9 @@ namespace Shifter
 
         private void AddTileConn(Tile t, int i)
         {
-            {
-                List<int> l;
-                if (!TileConns.TryGetValue(t, out l)) { l = new List<int>(); TileConns[t] = l; }
-                l.Add(i);
-            }
+            List<int> l;
+            if (!TileConns.TryGetValue(t, out l)) { l = new List<int>(); TileConns[t] = l; }
+            l.Add(i);
         }
 
         /// <summary>
@@ -131,27 +129,25 @@ namespace Shifter
         /// </summary>
         public Dictionary<Tile, int> TileDistances(Tile from)
         {
+            // Breadth-first, so each value is the fewest doors crossed. from maps to 0, and
+            // unreachable tiles are absent.
+            var dist = new Dictionary<Tile, int>();
+            if (from == null) return dist;
+            var q = new Queue<Tile>();
+            dist[from] = 0; q.Enqueue(from);
+            while (q.Count > 0)
             {
-                // Breadth-first, so each value is the fewest doors crossed. from maps to 0, and
-                // unreachable tiles are absent.
-                var dist = new Dictionary<Tile, int>();
-                if (from == null) return dist;
-                var q = new Queue<Tile>();
-                dist[from] = 0; q.Enqueue(from);
-                while (q.Count > 0)
+                var t = q.Dequeue();
+                List<int> conns;
+                if (!TileConns.TryGetValue(t, out conns)) continue;
+                foreach (var i in conns)
                 {
-                    var t = q.Dequeue();
-                    List<int> conns;
-                    if (!TileConns.TryGetValue(t, out conns)) continue;
-                    foreach (var i in conns)
-                    {
-                        var o = Other(i, t);
-                        if (o == null || dist.ContainsKey(o)) continue;
-                        dist[o] = dist[t] + 1; q.Enqueue(o);
-                    }
+                    var o = Other(i, t);
+                    if (o == null || dist.ContainsKey(o)) continue;
+                    dist[o] = dist[t] + 1; q.Enqueue(o);
                 }
-                return dist;
             }
+            return dist;
         }
 
         public int TileDistance(Tile a, Tile b)
